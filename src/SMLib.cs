@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using AspenTech.ColumnAnalysis.UserInterfaces.CADataType;
@@ -24,7 +25,7 @@ namespace SMLib
                 if (node.Name == "TrayData")
                 {
                     TrayReturnData trayReturnData = wrapper.GetTrayHydroProfileAndCurvesData(
-                        ParseList(node["IntTrayPrm"], int.Parse), ParseList(node["RealTrayPrm"], double.Parse));
+                        ParseList(node["IntTrayPrm"], int.Parse), ParseList(node["RealTrayPrm"], ParseDouble));
                     // A null result means the engine call failed, and nothing is written.
                     if (trayReturnData != null)
                     {
@@ -58,7 +59,7 @@ namespace SMLib
         {
             TrayGeometryInputData data = new TrayGeometryInputData();
             data.IntInput = ParseList(node["IntInput"], int.Parse);
-            data.RealInput = ParseList(node["RealInput"], double.Parse);
+            data.RealInput = ParseList(node["RealInput"], ParseDouble);
             data.ArrayInt = ParseList(node["ArrayInt"], int.Parse);
             return data;
         }
@@ -70,9 +71,14 @@ namespace SMLib
             return node.InnerText.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(parse).ToArray();
         }
 
+        private static double ParseDouble(string value)
+        {
+            return double.Parse(value, CultureInfo.InvariantCulture);
+        }
+
         private static void WriteGeometry(GeometryResultsData resultData)
         {
-            Console.WriteLine(string.Join(",", resultData.GeometryRealValues));
+            Console.WriteLine(string.Join(",", resultData.GeometryRealValues.Select(v => v.ToString(CultureInfo.InvariantCulture))));
         }
     }
 }

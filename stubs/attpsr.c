@@ -20,10 +20,9 @@
  * ATTPSR_TOD_GEOMETRY: REALINPUT[0] is the tray diameter D, REALINPUT[1] the downcomer area
  * fraction, INTINPUT[0] the number of passes. REALOUTPUT[0] is the tower area pi*D*D/4, [1] the
  * downcomer area, [2] the active area (tower area less two downcomers), [3] the number of passes,
- * [4..24] 0. Integers come in pointer-sized slots.
+ * [4..24] 0.
  */
 #include <math.h>
-#include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -147,7 +146,7 @@ void TPSR_DestroyTODMasterObj(Master *master)
     free(master);
 }
 
-void ATTPSR_TOD_GEOMETRY(intptr_t *intInput, double *realInput, intptr_t *intOutput, double *realOutput, intptr_t *arrInt)
+void ATTPSR_TOD_GEOMETRY(int *intInput, double *realInput, int *intOutput, double *realOutput, int *arrInt)
 {
     double D = realInput[0], area = M_PI * D * D / 4, downcomer = area * realInput[1];
 

@@ -19,7 +19,7 @@ namespace AttpsrMan.Tests
             return Path.GetDirectoryName(file);
         }
 
-        private static string Run(string request, string registry = null)
+        private static string Run(string request, string registry = null, string culture = null)
         {
             string file = Path.GetTempFileName();
             File.WriteAllText(file, "<Request>" + request + "</Request>");
@@ -32,6 +32,10 @@ namespace AttpsrMan.Tests
                 info.EnvironmentVariables["MONO_IOMAP"] = "all";
                 info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
                 info.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.Combine(Root, "stubs", "install", "AprSystem V10.0", "Engine", "Xeq");
+            }
+            if (culture != null)
+            {
+                info.EnvironmentVariables["LC_ALL"] = culture;
             }
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
@@ -89,6 +93,10 @@ namespace AttpsrMan.Tests
             Assert.Equal("8", trays[1]["ID"].InnerText);
             Assert.Equal("0", trays[1]["Dimension"].InnerText);
             Assert.Equal("", trays[1]["JetFloodCurveLiquidFlowPoints"].InnerText.Trim());
+
+            // A culture that writes decimal commas still reads and writes decimal points.
+            XmlNodeList german = TrayData(Run("<TrayData><ID>9</ID><IntTrayPrm>3</IntTrayPrm><RealTrayPrm>2.5,3,800,3</RealTrayPrm></TrayData>", null, "de_DE.UTF-8"));
+            Assert.Equal("0,2.5,5", german[0]["JetFloodCurveLiquidFlowPoints"].InnerText);
         }
 
         [Fact]
@@ -99,6 +107,10 @@ namespace AttpsrMan.Tests
             Assert.Single(lines);
             Assert.Equal(25, lines[0].Length);
             Assert.Equal(Math.PI, lines[0][0], 10);
+
+            double[][] german = GeometryLines(Run(Geometry(1.25, 1), null, "de_DE.UTF-8"));
+            Assert.Equal(25, german[0].Length);
+            Assert.Equal(Math.PI * 1.25 * 1.25 / 4, german[0][0], 10);
         }
 
         [Fact]
